@@ -1,0 +1,8 @@
+namespace AuroraDeviceCommon.Utils
+{
+    public static class Bit
+    {
+        public const bool Off = false;
+        public const bool On = true;
+    }
+}
