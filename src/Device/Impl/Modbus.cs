@@ -18,16 +18,16 @@ namespace AuroraDeviceCommon
         int WriteBitBlock(ushort address, bool[] bits);
         int WriteWordBlock(ushort address, short[] words);
 
-        (int result, bool bit) ReadBit(ushort address);
-        (int result, bool bit) ReadInputBit(ushort address);
-        (int result, short value) ReadWord(ushort address);
-        (int result, short value) ReadInputWord(ushort address);
-        (int result, int value) ReadDoubleWord(ushort address);
-        (int result, float value) ReadReal(ushort address);
+        (int code, bool value) ReadBit(ushort address);
+        (int code, bool value) ReadInputBit(ushort address);
+        (int code, short value) ReadWord(ushort address);
+        (int code, short value) ReadInputWord(ushort address);
+        (int code, int value) ReadDoubleWord(ushort address);
+        (int code, float value) ReadReal(ushort address);
 
-        (int result, bool[] bits) ReadBitBlock(ushort address, int count);
-        (int result, bool[] bits) ReadInputBitBlock(ushort address, int count);
-        (int result, short[] words) ReadWordBlock(ushort address, int count);
-        (int result, short[] words) ReadInputWordBlock(ushort address, int count);
+        (int code, bool[] value) ReadBitBlock(ushort address, int count);
+        (int code, bool[] value) ReadInputBitBlock(ushort address, int count);
+        (int code, short[] value) ReadWordBlock(ushort address, int count);
+        (int code, short[] value) ReadInputWordBlock(ushort address, int count);
     }
 }
