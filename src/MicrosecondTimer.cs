@@ -128,7 +128,7 @@ namespace AuroraDeviceCommon.Utils
 
                 ActualUpdateRateMS = (sw.ElapsedTicks - subTmpTick)*0.001/ticksPerUS;
 
-                subTmpTick = elapsedTicks;
+                subTmpTick = cpuTickUpdated;
 
                 // Restat System Timer by count overflow safety..            
                 if (sw.ElapsedTicks > protectorElaspedTicksOverflow)
