@@ -168,11 +168,11 @@ namespace Aurora
     {
         private static readonly Logger LOG = new Logger("Alarm");
 
-        public HashSet<int> SetCodes { get; } = new HashSet<int>();
+        private readonly HashSet<int> _SetCodes = new HashSet<int>();
 
         public void SetAlarm(int code, bool set)
         {
-            if (set ? SetCodes.Add(code) : SetCodes.Remove(code))
+            if (set ? _SetCodes.Add(code) : _SetCodes.Remove(code))
             {
                 LOG.W($"alarm {code} {(set ? "set" : "cleared")}");
             }
