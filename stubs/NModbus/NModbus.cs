@@ -90,8 +90,8 @@ namespace NModbus
         private bool[] ReadBits(byte slave, byte function, ushort start, ushort count)
         {
             byte[] pdu = Exchange(slave, Pdu(function, start, count));
-            bool[] bits = new bool[count];
             if (pdu[1] != (count + 7) / 8) throw new IOException($"Modbus: {pdu[1]} data bytes for {count} bits");
+            bool[] bits = new bool[count];
             for (int i = 0; i < count; i++)
             {
                 bits[i] = (pdu[2 + i / 8] & (1 << (i % 8))) != 0;
@@ -102,8 +102,8 @@ namespace NModbus
         private ushort[] ReadRegisters(byte slave, byte function, ushort start, ushort count)
         {
             byte[] pdu = Exchange(slave, Pdu(function, start, count));
-            ushort[] words = new ushort[count];
             if (pdu[1] != count * 2) throw new IOException($"Modbus: {pdu[1]} data bytes for {count} registers");
+            ushort[] words = new ushort[count];
             for (int i = 0; i < count; i++)
             {
                 words[i] = (ushort)((pdu[2 + 2 * i] << 8) | pdu[3 + 2 * i]);
