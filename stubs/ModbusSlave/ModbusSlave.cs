@@ -110,8 +110,7 @@ namespace Stubs
             byte[] frame = new byte[7 + rest];
             head.CopyTo(frame, 0);
             ReadExactly(stream, rest).CopyTo(frame, 7);
-            ushort crc = ModbusCrc.Compute(frame, frame.Length - 2);
-            if (frame[frame.Length - 2] != (byte)crc || frame[frame.Length - 1] != (byte)(crc >> 8))
+            if (!ModbusCrc.IsValid(frame))
             {
                 return; // a slave stays silent on a corrupt frame
             }
@@ -122,9 +121,7 @@ namespace Stubs
             byte[] answer = new byte[response.Length + 3];
             answer[0] = frame[0];
             response.CopyTo(answer, 1);
-            crc = ModbusCrc.Compute(answer, answer.Length - 2);
-            answer[answer.Length - 2] = (byte)crc;
-            answer[answer.Length - 1] = (byte)(crc >> 8);
+            ModbusCrc.Append(answer);
             stream.Write(answer, 0, answer.Length);
         }
 

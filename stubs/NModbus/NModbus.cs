@@ -26,8 +26,21 @@ namespace NModbus
 
     public static class ModbusCrc
     {
-        // CRC-16/MODBUS of the first count bytes; sent low byte first
-        public static ushort Compute(byte[] data, int count)
+        // writes the CRC-16/MODBUS of a frame's other bytes into its last two, low byte first
+        public static void Append(byte[] frame)
+        {
+            ushort crc = Compute(frame, frame.Length - 2);
+            frame[frame.Length - 2] = (byte)crc;
+            frame[frame.Length - 1] = (byte)(crc >> 8);
+        }
+
+        public static bool IsValid(byte[] frame)
+        {
+            ushort crc = Compute(frame, frame.Length - 2);
+            return frame[frame.Length - 2] == (byte)crc && frame[frame.Length - 1] == (byte)(crc >> 8);
+        }
+
+        private static ushort Compute(byte[] data, int count)
         {
             ushort crc = 0xFFFF;
             for (int i = 0; i < count; i++)
@@ -162,9 +175,7 @@ namespace NModbus
             byte[] frame = new byte[request.Length + 3];
             frame[0] = slave;
             request.CopyTo(frame, 1);
-            ushort crc = ModbusCrc.Compute(frame, frame.Length - 2);
-            frame[frame.Length - 2] = (byte)crc;
-            frame[frame.Length - 1] = (byte)(crc >> 8);
+            ModbusCrc.Append(frame);
             _Stream.Write(frame, 0, frame.Length);
 
             // slave, function, then an exception code, a byte count (functions 1 to 4) or four echoed bytes; CRC last
@@ -173,8 +184,7 @@ namespace NModbus
             byte[] answer = new byte[3 + rest];
             head.CopyTo(answer, 0);
             ReadExactly(rest).CopyTo(answer, 3);
-            crc = ModbusCrc.Compute(answer, answer.Length - 2);
-            if (answer[0] != slave || answer[answer.Length - 2] != (byte)crc || answer[answer.Length - 1] != (byte)(crc >> 8))
+            if (answer[0] != slave || !ModbusCrc.IsValid(answer))
             {
                 throw new IOException("Modbus: RTU answer with a wrong slave or CRC");
             }
