@@ -159,10 +159,10 @@ namespace AuroraDeviceCommon.Utils
                         //255자가 넘을 경우 Strinc Or Binary Data would be truncated 메시지 발생 And 메모리 크기가 255이다.
                         strSheetColumCret.Append("[" + dc.ColumnName.Replace("'", "''") + "] CHAR(255)");
 
-                        strSheetColumInse.Append(dc.ColumnName.Replace("'", "''"));
+                        strSheetColumInse.Append("[" + dc.ColumnName.Replace("'", "''") + "]");
 
                     }
-                    objCmdSelect = new OleDbCommand("CREATE TABLE " + sheetName + "(" + strSheetColumCret.ToString() + ")", objConn);
+                    objCmdSelect = new OleDbCommand("CREATE TABLE [" + sheetName + "](" + strSheetColumCret.ToString() + ")", objConn);
                     objCmdSelect.ExecuteNonQuery();
                     //Data Updating Sheet
                     foreach (DataRow dr in dt.Rows)
@@ -348,6 +348,7 @@ namespace AuroraDeviceCommon.Utils
                     dataTable.Columns.Add();
                 }
 
+                sr.Close();
                 sr = new StreamReader(path);
             }
 
@@ -390,6 +391,7 @@ namespace AuroraDeviceCommon.Utils
                     dataTable.Columns.Add();
                 }
 
+                sr.Close();
                 sr = new StreamReader(path);
             }
 
@@ -408,6 +410,7 @@ namespace AuroraDeviceCommon.Utils
                 dataRow.ItemArray = items;
                 dataTable.Rows.Add(dataRow);
             }
+            sr.Close();
             return dataTable;
         }
 

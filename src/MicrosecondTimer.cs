@@ -70,7 +70,15 @@ namespace AuroraDeviceCommon.Utils
             {
                 
                 stopTimer = new CancellationTokenSource();
-                await Task.Run(() => Timing(Updater, stopTimer.Token));
+                try
+                {
+                    await Task.Run(() => Timing(Updater, stopTimer.Token));
+                }
+                catch (Exception ex)
+                {
+                    sw.Stop();
+                    Log.E(ex.ToString());
+                }
                 stopTimer.Dispose();
                 stopTimer = null;
             }

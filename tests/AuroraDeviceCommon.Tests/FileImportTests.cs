@@ -41,6 +41,7 @@ namespace AuroraDeviceCommon.Tests
             table = ExcelManagementUnit.ImportFromCsv(WriteCsv(), false);
             Assert.Equal(3, table.Rows.Count);
             Assert.Equal(new object[] { "x", "y" }, table.Rows[0].ItemArray);
+            WriteCsv();
         }
 
         [Fact]
@@ -50,11 +51,13 @@ namespace AuroraDeviceCommon.Tests
             Assert.Equal(typeof(double), table.Columns["y"].DataType);
             Assert.Equal(new object[] { 1.5, DBNull.Value }, table.Rows[0].ItemArray);
             Assert.Equal(new object[] { -2.0, 3.0 }, table.Rows[1].ItemArray);
+            WriteCsv();
 
             string commaCsv = WriteFile("comma.csv", System.Text.Encoding.UTF8.GetBytes("1,2\n3,4\n"));
             table = ExcelManagementUnit.ImportDataFromCsv(commaCsv, false, ',');
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal(3.0, Convert.ToDouble(table.Rows[1][0]));
+            WriteFile("comma.csv", new byte[0]);
         }
 
         [Fact]

@@ -47,6 +47,30 @@ namespace AuroraDeviceCommon.Tests
         }
 
         [Fact]
+        public void ThrowingOnTimeoutStopsTheTimerAndItStartsAgain()
+        {
+            int runs = 0;
+            var timer = new MicroTimer { UpdateRateUS = 1000 };
+            timer.OnTimeout = () =>
+            {
+                if (Interlocked.Increment(ref runs) == 1)
+                {
+                    throw new InvalidOperationException("device fault");
+                }
+            };
+
+            timer.Start();
+            WaitFor(() => Volatile.Read(ref runs) >= 1 && !timer.IsRunning);
+            WaitFor(() =>
+            {
+                timer.Start();
+                return Volatile.Read(ref runs) >= 10;
+            });
+            timer.Stop();
+            WaitFor(() => !timer.IsRunning);
+        }
+
+        [Fact]
         public void StartWithoutOnTimeoutDoesNothing()
         {
             var timer = new MicroTimer();

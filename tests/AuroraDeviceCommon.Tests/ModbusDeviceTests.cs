@@ -46,8 +46,9 @@ namespace AuroraDeviceCommon.Tests
             Assert.Equal(new ushort[] { 0x0000, 0x4050 }, _Plc.HoldingRegisters.Skip(200).Take(2));
             Assert.Equal((0, 3.25f), device.ReadReal(200));
 
-            Assert.Equal(0, device.WriteDoubleWord(300, 123456));
-            Assert.Equal((0, 123456), device.ReadDoubleWord(300));
+            Assert.Equal(0, device.WriteDoubleWord(300, 123456789));
+            Assert.Equal(new ushort[] { 0xCD15, 0x075B }, _Plc.HoldingRegisters.Skip(300).Take(2));
+            Assert.Equal((0, 123456789), device.ReadDoubleWord(300));
 
             bool[] bits = { true, false, true, true, false, false, true, false, true };
             Assert.Equal(0, device.WriteBitBlock(400, bits));

@@ -27,9 +27,10 @@ namespace AuroraDeviceCommon.Tests
             listener.Start();
             var device = new SocketDevice(((IPEndPoint)listener.LocalEndpoint).Port);
             var received = new List<byte>();
+            var sizes = new List<int>();
             var all = new ManualResetEventSlim();
 
-            using (device.Received.Subscribe(bytes => { lock (received) { received.AddRange(bytes); if (received.Count >= 5) all.Set(); } }))
+            using (device.Received.Subscribe(bytes => { lock (received) { sizes.Add(bytes.Length); received.AddRange(bytes); if (received.Count >= 5) all.Set(); } }))
             {
                 Assert.Equal(0, device.Activate());
                 Assert.True(device.IsActivated);
@@ -40,6 +41,13 @@ namespace AuroraDeviceCommon.Tests
                     peer.GetStream().Write(new byte[] { 4, 5 }, 0, 2);
                     Assert.True(all.Wait(5000));
                     Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, received);
+
+                    peer.Close();
+                    Thread.Sleep(200);
+                    lock (received)
+                    {
+                        Assert.DoesNotContain(0, sizes);
+                    }
 
                     Assert.Equal(0, device.Deactivate());
                     Assert.Null(device.Client);

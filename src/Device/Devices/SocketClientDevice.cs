@@ -182,6 +182,8 @@ namespace AuroraDeviceCommon.Devices
                 Log.FuncE(exception.Message, "ReceiveCallBack");
             }
 
+            if (cnt == 0) return;
+
             var rcv = (byte[])result.AsyncState;
             var buf = new byte[cnt];
             Array.Copy(rcv, buf, buf.Length);

@@ -162,7 +162,7 @@ namespace AuroraDeviceCommon
         }
         public int WriteDoubleWord(UInt16 address, Int32 value)
         {
-            return WriteFloat_NOLOCK(address, (float)value);
+            return WriteRegisters_NOLOCK(address, (UInt16)(value & 0xFFFF), (UInt16)(value >> 16));
         }
         public int WriteReal(UInt16 address, float word)
         {
@@ -220,8 +220,8 @@ namespace AuroraDeviceCommon
 
         public (int code, Int32 value) ReadDoubleWord(UInt16 address)
         {
-            (int code, float value) dat = ReadFloat_NOLOCK(address);
-            return (dat.code, (Int32)dat.value);
+            (int code, UInt16[] value) dat = ReadMulti_NOLOCK(address, 2);
+            return (dat.code, dat.value == null ? 0 : (dat.value[1] << 16) | dat.value[0]);
         }
         public (int code, float value) ReadReal(UInt16 address)
         {
