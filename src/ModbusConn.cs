@@ -85,8 +85,7 @@ namespace AuroraDeviceCommon
         {
             try
             {
-                System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient(config.Address.IpAddress, config.Address.PortNumber);
-                return client;
+                return new System.Net.Sockets.TcpClient(config.Address.IpAddress, config.Address.PortNumber);
             }
             catch (Exception ex)
             {

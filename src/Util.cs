@@ -40,8 +40,7 @@ namespace AuroraDeviceCommon.Utils
             if (String.IsNullOrEmpty(value))
                 return String.Empty;
 
-            var leftPart = value.Substring(0, length);
-            return leftPart;
+            return value.Substring(0, length);
         }
         public static int Hex2Int(string value)
         {
@@ -67,8 +66,7 @@ namespace AuroraDeviceCommon.Utils
             if (String.IsNullOrEmpty(value))
                 return "";
 
-            var rightPart = value.Substring(value.Length - length);
-            return rightPart;
+            return value.Substring(value.Length - length);
         }
         public static bool IsEqual(float val1, float val2, int unit = 5)
         {
